@@ -15,7 +15,7 @@ namespace TorlevikClientServer
     public event ConnectionRead OnRead;
     bool closed = false;
 
-    public ClientInfo(Socket socket, int id)
+    internal ClientInfo(Socket socket, int id)
     {
       Socket = socket;
       ID = id;
