@@ -12,6 +12,7 @@
 
 static int opened = 0;
 static char answer[1024];
+static char *pending = answer;   /* next block of the answer, blocks are separated by \r */
 
 /* the ticket-line request : 0008000002 dddd 00 nnnn jjmmaa 0000 lll */
 static void ticket_line(const char *req)
@@ -43,7 +44,9 @@ static void ticket_line(const char *req)
 /* computes the answer to one request, 0 when the request is known */
 static int ask(const char *req)
 {
-  if (strncmp(req, "000005", 6) == 0) snprintf(answer, sizeof answer, "1%s TL2B32 stand-in scale", req + 1);
+  pending = answer;
+  /* status comes in two blocks : a first one starting with 3 (more to follow), then the last one */
+  if (strncmp(req, "000005", 6) == 0) snprintf(answer, sizeof answer, "3%s TL2B32 stand-in scale\r1%s", req + 1, req + 1);
   else if (strncmp(req, "000207", 6) == 0 && strlen(req) >= 135)
   {
     int len = 100;
@@ -77,9 +80,11 @@ int transmitstring(const char *s)
 
 int receivestring(char *s)
 {
-  if (answer[0] == 0) return 202;
-  strcpy(s, answer);
-  answer[0] = 0;
+  size_t n = strcspn(pending, "\r");
+  if (*pending == 0) return 202;
+  memcpy(s, pending, n);
+  s[n] = 0;
+  pending += n + (pending[n] == '\r');
   return 0;
 }
 

@@ -16,6 +16,7 @@ namespace LorveRex.Tests
     static int port = 9180;
     static string exePath = typeof(ServiceLorveRex).Assembly.Location;
     static string plu = "PLU=000100012320261231001234" + "Pommes Golden".PadRight(30);
+    static string status = "3000050000000000 TL2B32 stand-in scale\r1000050000000000";
 
     // writes LorveRex.ini beside the exe ({0} = port, null = no INI) and starts the service as Program -c does
     static ServiceLorveRex Start(string ini, bool isService = false)
@@ -127,7 +128,7 @@ namespace LorveRex.Tests
       try
       {
         string[] ans = Ask("TEST", plu, "DISCONNECT");
-        Assert.StartsWith("1000050000000000", ans[0]);
+        Assert.Equal(status + " ", ans[0]);
         Assert.Equal("10020700000001000001230000000000000Pommes Golden ", ans[1]);
       }
       finally { serv.stop(); }
@@ -138,7 +139,7 @@ namespace LorveRex.Tests
     {
       TransL2.Tl2Result tl2 = TransL2.AutoCall("0000050000000000");
       Assert.Equal(0, tl2.ErrorCode);
-      Assert.StartsWith("1000050000000000", tl2.Message);
+      Assert.Equal(status, tl2.Message);
     }
   }
 }

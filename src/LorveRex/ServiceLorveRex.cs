@@ -170,7 +170,7 @@ namespace LorveRex
 
     public void Log(string chaine)
     {
-      if (isService) Api.StrToFile(chaine + "\r\n", logFile, chaine.IndexOf("Starting on") == -1);
+      if (isService) Api.StrToFile(chaine + "\r\n", logFile, chaine.IndexOf("Starting service on") == -1);
       else Console.WriteLine(chaine);
     }
     #region Composant de conception

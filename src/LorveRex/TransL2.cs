@@ -185,7 +185,7 @@ namespace LorveRex
         if (tl2.ErrorCode == 0)
         {
           // received an answer : keep reading while it starts with "3" or is empty
-          tl2.Message = Api.Iif(tl2.Message != "", "\r", "") + Spaces.ToString();
+          tl2.Message += Api.Iif(tl2.Message != "", "\r", "") + Spaces.ToString();
           if ((Spaces.ToString().Length > 0) && (Spaces.ToString().Substring(0, 1) != "3")) break;
         }
         
