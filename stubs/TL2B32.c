@@ -44,6 +44,7 @@ static void ticket_line(const char *req)
 /* computes the answer to one request, 0 when the request is known */
 static int ask(const char *req)
 {
+  answer[0] = 0;
   pending = answer;
   /* status comes in two blocks : a first one starting with 3 (more to follow), then the last one */
   if (strncmp(req, "000005", 6) == 0) snprintf(answer, sizeof answer, "3%s TL2B32 stand-in scale\r1%s", req + 1, req + 1);
@@ -74,7 +75,6 @@ int closeport(void)
 
 int transmitstring(const char *s)
 {
-  answer[0] = 0;
   return ask(s);
 }
 
