@@ -19,7 +19,7 @@ static void ticket_line(const char *req)
 {
   const char *name = getenv("TL2B32_TICKETS");
   FILE *f = fopen(name ? name : "tickets.txt", "r");
-  char line[256], dept[5], fnuf[5], date[7], key[15];
+  char line[256], dept[5], number[5], date[7], key[15];
   int want = atoi(req + 30) / 2, items = 0, typ;
   long plu, q, prix, tot = 0;
 
@@ -28,8 +28,8 @@ static void ticket_line(const char *req)
   while (f && fgets(line, sizeof line, f))
   {
     char item[15];
-    if (sscanf(line, "%4s %4s %6s %d %ld %ld %ld", dept, fnuf, date, &typ, &plu, &q, &prix) != 7) continue;
-    snprintf(item, sizeof item, "%04d%04d%6s", atoi(dept), atoi(fnuf), date);
+    if (sscanf(line, "%4s %4s %6s %d %ld %ld %ld", dept, number, date, &typ, &plu, &q, &prix) != 7) continue;
+    snprintf(item, sizeof item, "%04d%04d%6s", atoi(dept), atoi(number), date);
     if (strcmp(item, key) != 0) continue;
     if (items == want)
       snprintf(answer, sizeof answer, "100800%.27s%011d0%d0%06ld%011ld%011ld", req + 6, 0, typ, plu, q, prix);

@@ -43,9 +43,9 @@ namespace LorveRex
       // construct buffer
       string buf = "000207";          // 000 = picture, 207 = write
       buf += "0000";  // bloc805()
-      buf += key.Substring(0, 4);   // bloc804(DshCodd)
+      buf += key.Substring(0, 4);   // bloc804(DshCode)
       buf += "00";    // bloc804(DshType) stryke for unprotected secret department
-      buf += key.Substring(4, 6);   // bloc804(DshFnuf)
+      buf += key.Substring(4, 6);   // bloc804(DshNumber)
       buf += "0000000000000";       // BlUnity + BlQuant + BlPrice + bloc807
       buf += key.Substring(24, 30).PadRight(100);     // bloc801(name)
       buf += key.Substring(10, 8);  // Bl0Expiration
@@ -88,7 +88,7 @@ namespace LorveRex
     /// read tickets in some scales
     /// </summary>
     /// <param name="key">
-    /// 14 char : DepCode(4) + DepFnuf(4) + Date(6)
+    /// 14 char : DepCode(4) + DepNumber(4) + Date(6)
     /// </param>
     /// <returns>
     /// NOTFOUND if this ticket is not in the scales
@@ -99,15 +99,15 @@ namespace LorveRex
       if (key.Length != 14) return "Invalid param length";
 
       string dep = key.Substring(0, 4);
-      string fnuf = key.Substring(4, 4);
-      string days = key.Substring(8, 6);
+      string number = key.Substring(4, 4);
+      string date = key.Substring(8, 6);
 
       if (EmulMode)
       {
-        if (fnuf == "5000") return "<li><typ>0</typ><plu>000301</plu><q>00000000285</q><prix>00000000684</prix></li><tot>00000000684</tot>";
-        if (fnuf == "5001") return "<li><typ>0</typ><plu>000302</plu><q>00000000275</q><prix>00000000674</prix></li><li><typ>0</typ><plu>000303</plu><q>00000000485</q><prix>00000001304</prix></li><tot>00000001978</tot>";
-        if (fnuf == "5003") return "<li><typ>0</typ><plu>000412</plu><q>00000000285</q><prix>00000000458</prix></li><li><typ>0</typ><plu>000412</plu><q>00000000026</q><prix>50000000042</prix></li><li><typ>0</typ><plu>000111</plu><q>00000000485</q><prix>00000001028</prix></li><tot>00000001912</tot>";
-        if (fnuf == "5004") return "<li><typ>2</typ><plu>006301</plu><q>00000000005</q><prix>00000000780</prix></li><li><typ>0</typ><plu>000101</plu><q>00000000485</q><prix>00000001137</prix></li><li><typ>2</typ><plu>000801</plu><q>00000000002</q><prix>00000000680</prix></li><tot>00000002597</tot>";
+        if (number == "5000") return "<li><typ>0</typ><plu>000301</plu><q>00000000285</q><prix>00000000684</prix></li><tot>00000000684</tot>";
+        if (number == "5001") return "<li><typ>0</typ><plu>000302</plu><q>00000000275</q><prix>00000000674</prix></li><li><typ>0</typ><plu>000303</plu><q>00000000485</q><prix>00000001304</prix></li><tot>00000001978</tot>";
+        if (number == "5003") return "<li><typ>0</typ><plu>000412</plu><q>00000000285</q><prix>00000000458</prix></li><li><typ>0</typ><plu>000412</plu><q>00000000026</q><prix>50000000042</prix></li><li><typ>0</typ><plu>000111</plu><q>00000000485</q><prix>00000001028</prix></li><tot>00000001912</tot>";
+        if (number == "5004") return "<li><typ>2</typ><plu>006301</plu><q>00000000005</q><prix>00000000780</prix></li><li><typ>0</typ><plu>000101</plu><q>00000000485</q><prix>00000001137</prix></li><li><typ>2</typ><plu>000801</plu><q>00000000002</q><prix>00000000680</prix></li><tot>00000002597</tot>";
         return "NOTFOUND";
       }
 
@@ -121,7 +121,7 @@ namespace LorveRex
       }
 
       // do the job
-      string buf = "0008000002dddd00nnnnjjmmaa0000".Replace("dddd", dep).Replace("nnnn", fnuf).Replace("jjmmaa", days);
+      string buf = "0008000002dddd00nnnnjjmmaa0000".Replace("dddd", dep).Replace("nnnn", number).Replace("jjmmaa", date);
       string ans = "";
       int l = 0;
       while (true)
