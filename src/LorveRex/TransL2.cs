@@ -180,13 +180,13 @@ namespace LorveRex
       tl2.Message = "";
       while (true)
       {
-        StringBuilder Spaces = new StringBuilder(Api.Space(1024));
-        tl2.ErrorCode = receivestring(Spaces);
+        StringBuilder block = new StringBuilder(Api.Space(1024));
+        tl2.ErrorCode = receivestring(block);
         if (tl2.ErrorCode == 0)
         {
           // received an answer : keep reading while it starts with "3" or is empty
-          tl2.Message += Api.Iif(tl2.Message != "", "\r", "") + Spaces.ToString();
-          if ((Spaces.ToString().Length > 0) && (Spaces.ToString().Substring(0, 1) != "3")) break;
+          tl2.Message += Api.Iif(tl2.Message != "", "\r", "") + block.ToString();
+          if ((block.ToString().Length > 0) && (block.ToString().Substring(0, 1) != "3")) break;
         }
         
         else
