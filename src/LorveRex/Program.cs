@@ -88,7 +88,7 @@ namespace LorveRex
             Console.WriteLine("Service started in console test mode");
             Console.WriteLine("");
             Console.WriteLine("Sending 0000050000000000 to scale");
-            LorveRex.TransL2.Tl2Result tl2 = LorveRex.TransL2.AutoCall("0000050000000000");
+            TransL2.Tl2Result tl2 = TransL2.AutoCall("0000050000000000");
             if (tl2.ErrorCode != 0)
             {
               Console.WriteLine(tl2.ErrorLib + " " + tl2.ErrorCode);

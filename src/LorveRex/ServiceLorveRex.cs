@@ -24,7 +24,7 @@ namespace LorveRex
     object ThreadLock = new Object();
     bool logreturn = false;
 
-    #region Contructeur
+    #region Constructeur
     public ServiceLorveRex()
     {
       InitializeComponent();

@@ -157,7 +157,7 @@ namespace LorveRex
           ans += "<q>" + tl2.Message.Substring(53, 11) + "</q>";
           ans += "<prix>" + tl2.Message.Substring(64, 11) + "</prix>";
           ans += "</li>";
-          System.Threading.Thread.Sleep(TimeOut);
+          Thread.Sleep(TimeOut);
         }
         else if (tl2.Message.Substring(1, 5) == "00801")
         {
@@ -172,7 +172,7 @@ namespace LorveRex
         }
 
         l += 2;
-      };
+      }
 
       TransL2.ClosePort();
       IsBusy = false;

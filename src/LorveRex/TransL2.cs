@@ -30,7 +30,7 @@ namespace LorveRex
     /// </summary>
     /// <param name="command">TL2 command written to the input file</param>
     /// <returns>0=ok, &lt;0 = TL2 error, &gt;0 = other error</returns>
-    public static TransL2.Tl2Result AutoCall(string command)
+    public static Tl2Result AutoCall(string command)
     {
       // write command in IN.TMP
       Tl2Result tl2;
@@ -88,7 +88,7 @@ namespace LorveRex
     /// Ouvre la liaison avec tous les ports series
     /// </summary>
     /// <returns>0 = ok, &lt;0=TL2 error, &gt;0=other error</returns>
-    public static TransL2.Tl2Result OpenPort()
+    public static Tl2Result OpenPort()
     {
       Tl2Result tl2;
       tl2.ErrorLib = "";
@@ -117,7 +117,7 @@ namespace LorveRex
     /// Ferme la liaison avec tous les ports series
     /// </summary>
     /// <returns>0 = ok, &lt;0=TL2 error, &gt;0=other error</returns>
-    public static TransL2.Tl2Result ClosePort()
+    public static Tl2Result ClosePort()
     {
       Tl2Result tl2;
       tl2.ErrorLib = "";
@@ -160,7 +160,7 @@ namespace LorveRex
     /// 216 : Received unexpected STX
     /// Message : the TL2 block returned by the device
     /// </returns>
-    public static TransL2.Tl2Result ExecString(string s)
+    public static Tl2Result ExecString(string s)
     {
       Tl2Result tl2;
       tl2.ErrorLib = "";
@@ -177,7 +177,6 @@ namespace LorveRex
       if (tl2.ErrorCode != 0) return tl2;
 
       // gets the answer and return it
-      tl2.Message = "";
       while (true)
       {
         StringBuilder block = new StringBuilder(Api.Space(1024));
@@ -197,7 +196,7 @@ namespace LorveRex
           else tl2.ErrorLib = "ReceiveString : Unknown error #" + tl2.ErrorCode;
           break;
         }
-      };
+      }
 
       // return value
       return tl2;
