@@ -18,10 +18,10 @@ namespace LorveRex
       var serviceInstaller = new ServiceInstaller();
       var processInstaller = new ServiceProcessInstaller();
 
-      // set de service name
+      // set the service name
       serviceInstaller.ServiceName = Api.JustStem(Assembly.GetExecutingAssembly().Location);
 
-      // for the display, at cutomizable name, but same than ServiceName
+      // for the display, a customizable name, but same as ServiceName
       serviceInstaller.DisplayName = serviceInstaller.ServiceName;
 
       // set the description
