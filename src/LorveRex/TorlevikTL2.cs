@@ -126,8 +126,7 @@ namespace LorveRex
       int l = 0;
       while (true)
       {
-        string q = buf + l.ToString().PadLeft(3, '0');
-        tl2 = TransL2.ExecString(q);
+        tl2 = TransL2.ExecString(buf + l.ToString().PadLeft(3, '0'));
         if (tl2.ErrorCode != 0)
         {
           TransL2.ClosePort();
